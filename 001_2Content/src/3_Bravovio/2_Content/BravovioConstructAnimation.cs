@@ -4,12 +4,9 @@ using System.Drawing;
 using System.Linq;
 using Grasshopper;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
-using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.Display;
-using Rhino.FileIO;
 using Rhino.Geometry;
 using BravovioLibs;
 
