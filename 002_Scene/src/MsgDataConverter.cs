@@ -44,7 +44,7 @@ namespace BravovioLibs
             if (doc is null) return 0.001;
             if (doc.ModelUnitSystem == UnitSystem.Centimeters) return 0.01;
             if (doc.ModelUnitSystem == UnitSystem.Meters) return 1.0;
-            return 0.001;
+            return RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
         }
     }
 }

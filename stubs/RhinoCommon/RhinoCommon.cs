@@ -8,7 +8,21 @@ using System.Linq;
 
 namespace Rhino
 {
-    public enum UnitSystem { None = 0, Millimeters = 2, Centimeters = 3, Meters = 4 }
+    public enum UnitSystem { None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9, Miles = 10, Yards = 19 }
+
+    public static class RhinoMath
+    {
+        private static readonly Dictionary<UnitSystem, double> metersPerUnit = new Dictionary<UnitSystem, double>
+        {
+            { UnitSystem.Microns, 1e-6 }, { UnitSystem.Millimeters, 0.001 }, { UnitSystem.Centimeters, 0.01 },
+            { UnitSystem.Meters, 1.0 }, { UnitSystem.Kilometers, 1000.0 }, { UnitSystem.Inches, 0.0254 },
+            { UnitSystem.Feet, 0.3048 }, { UnitSystem.Miles, 1609.344 }, { UnitSystem.Yards, 0.9144 },
+        };
+
+        /// <summary>Scale from one unit to another; 1 when either has no size (None).</summary>
+        public static double UnitScale(UnitSystem from, UnitSystem to)
+            => metersPerUnit.TryGetValue(from, out var f) && metersPerUnit.TryGetValue(to, out var t) ? f / t : 1.0;
+    }
 
     public class RhinoDoc
     {

@@ -83,6 +83,10 @@ namespace Bravovio.Tests
             var drawn = Draw(kf);
             Assert.Equal((2, 6), (drawn.Count(d => d.Method == "DrawPoint"), drawn.Count(d => d.Method == "DrawArrow")));
             Assert.Equal((10.0, 30.0), (kf.ClippingBox.Min.X, kf.ClippingBox.Max.Z));
+            Rhino.RhinoDoc.ActiveDoc = new Rhino.RhinoDoc { ModelUnitSystem = Rhino.UnitSystem.Inches };
+            var arrow = (Line)Draw(kf).First(d => d.Method == "DrawArrow").Geometry;
+            Rhino.RhinoDoc.ActiveDoc = null;
+            Assert.Equal(50 / 25.4, arrow.To.X - arrow.From.X, 6);
             Assert.Equal(24, kf.Icon_24x24.Width);
         }
 

@@ -88,6 +88,8 @@ namespace Bravovio.Tests
             Near(MsgDataConverter.PlaneToUnityPose(origin, Plane.WorldXY).position, 0.01, 0.03, 0.02);
             RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Meters;
             Near(MsgDataConverter.PlaneToUnityPose(origin, Plane.WorldXY).position, 1, 3, 2);
+            RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Inches;
+            Near(MsgDataConverter.PlaneToUnityPose(origin, Plane.WorldXY).position, 0.0254, 0.0762, 0.0508);
         }
 
         [Fact]

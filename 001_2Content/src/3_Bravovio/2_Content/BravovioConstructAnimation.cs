@@ -533,7 +533,7 @@ namespace Bravovio._2_Content
             if (doc.ModelUnitSystem == UnitSystem.Millimeters) return 1.0;
             if (doc.ModelUnitSystem == UnitSystem.Centimeters) return 10.0;
             if (doc.ModelUnitSystem == UnitSystem.Meters) return 1000.0;
-            return 1.0;
+            return RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Millimeters);
         }
 
         // -------------------------------------------------------------------

@@ -151,7 +151,7 @@ namespace Bravovio._2_Content
                 case Rhino.UnitSystem.Meters: return 1000.0;
                 case Rhino.UnitSystem.Centimeters: return 10.0;
                 case Rhino.UnitSystem.Millimeters: return 1.0;
-                default: return 1.0;
+                default: return Rhino.RhinoMath.UnitScale(doc.ModelUnitSystem, Rhino.UnitSystem.Millimeters);
             }
         }
 
