@@ -18,7 +18,7 @@ namespace Bravovio._2_Content
 
         // GH-viewport preview cache. Recomputed in SolveInstance; cheap to draw.
         // Each ghost shows a different keyframe of this animation.
-        private System.Collections.Generic.List<SceneContentObject> ghostContents;
+        private List<SceneContentObject> ghostContents;
         private SceneContentObject interpolatedGhostContent;
         private Polyline pathPolyline;   // keyframe-origin polyline
         private Plane interpolatedPlane;
@@ -155,8 +155,6 @@ namespace Bravovio._2_Content
                 }
             }
 
-            var loopModeFinal  = this.loopMode;
-            var easingFinal    = this.easing;
             anim = new SceneAnimationObject
             {
                 operation = "",
@@ -166,22 +164,22 @@ namespace Bravovio._2_Content
                 anchorName = anchorName,
                 previewAnchor = anchorPoseFinal,
                 keyframes = sorted,
-                loopMode = loopModeFinal,
-                easing = easingFinal,
+                loopMode = loopMode,
+                easing = easing,
                 startSignal    = "start_" + nameStr,
                 stopSignal     = "stop_" + nameStr,
                 completeSignal = completeSignal ?? "",
-                pivot = hasPivot ? (Plane?)pivotRaw : null,
+                pivot = hasPivot ? pivotRaw : null,
                 previewMesh = null,
             };
 
             BuildPreviewCache(sorted, content, previewTime,
-                              loopModeFinal, easingFinal,
-                              hasPivot ? (Plane?)pivotRaw : null);
+                              loopMode, easing,
+                              hasPivot ? pivotRaw : null);
 
             var pivotSuffix = hasPivot ? " | pivot" : "";
             Message = $"{nameStr}\n→ {(string.IsNullOrEmpty(content.name) ? "?" : content.name)}\n"
-                    + $"{sorted.Length} kf | {loopModeFinal} | {easingFinal}{pivotSuffix}\n"
+                    + $"{sorted.Length} kf | {loopMode} | {easing}{pivotSuffix}\n"
                     + $"anchor: {anchorType}{(string.IsNullOrEmpty(anchorName) ? "" : "/" + anchorName)}";
             DA.SetData(0, anim);
         }
@@ -233,7 +231,7 @@ namespace Bravovio._2_Content
                                        string easing,
                                        Plane? pivot)
         {
-            ghostContents = new System.Collections.Generic.List<SceneContentObject>();
+            ghostContents = new List<SceneContentObject>();
             interpolatedGhostContent = null;
             hasInterpolated = false;
 
@@ -629,7 +627,7 @@ namespace Bravovio._2_Content
             return base.Read(reader);
         }
 
-        protected override System.Drawing.Bitmap Icon
+        protected override Bitmap Icon
             => Bravovio.Properties.Resources.ConstructAnim;
 
         public override Guid ComponentGuid
