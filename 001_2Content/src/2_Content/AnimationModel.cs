@@ -116,7 +116,7 @@ namespace Bravovio._2_Content
                     {
                         if (obj == null) continue;
                         obj.operation = "create";
-                        ROSMessageHandler.Advertise(wscObj, $"{deviceName}_Animation", "bravovio_package/Animation");
+                        ROSMessageHandler.Advertise(wscObj, $"{deviceName}_Animation", AnimationMsg.k_RosMessageName);
                         ROSMessageHandler.PublishAnimation(wscObj, deviceName, obj.GetAnimationMsg());
                         sent++;
                         Thread.Sleep(delay);
@@ -137,7 +137,7 @@ namespace Bravovio._2_Content
                     {
                         if (obj == null || string.IsNullOrEmpty(obj.name)) continue;
                         obj.operation = "destroy";
-                        ROSMessageHandler.Advertise(wscObj, $"{deviceName}_Animation", "bravovio_package/Animation");
+                        ROSMessageHandler.Advertise(wscObj, $"{deviceName}_Animation", AnimationMsg.k_RosMessageName);
                         ROSMessageHandler.PublishAnimation(wscObj, deviceName, obj.GetAnimationMsg());
                         sent++;
                         Thread.Sleep(delay);
@@ -153,7 +153,7 @@ namespace Bravovio._2_Content
                 foreach (string deviceName in deviceNames)
                 {
                     var msg = new AnimationMsg { operation = "destroy-all" };
-                    ROSMessageHandler.Advertise(wscObj, $"{deviceName}_Animation", "bravovio_package/Animation");
+                    ROSMessageHandler.Advertise(wscObj, $"{deviceName}_Animation", AnimationMsg.k_RosMessageName);
                     ROSMessageHandler.PublishAnimation(wscObj, deviceName, msg);
                 }
                 Message = "destroy-all";

@@ -42,7 +42,6 @@ namespace BravovioLibs
 
             var animKeyframeMsgs = (keyframes ?? new AnimationKeyframeObject[0])
                 .OrderBy(k => k.time)
-                .ToArray()
                 .Select(k => k.GetAnimKeyframeMsg(anchorPlane))
                 .ToArray();
 
